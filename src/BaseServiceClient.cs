@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
@@ -308,10 +309,10 @@ namespace Dratavo.CloudServices.Client
 		{
 			get {
 				try {
-					// Opens a TCP connection to port 80 of a fixed public host on each read, so
-					// this check can block for up to the connect timeout. Any failure counts as no
-					// connection.
-					using (TcpClient tcpClient = new TcpClient("www.google.com", 80)) {
+					// Opens a TCP connection to the ConnectionCheckHost and ConnectionCheckPort app
+					// settings on each read, so this check can block for up to the connect timeout.
+					// Any failure counts as no connection.
+					using (TcpClient tcpClient = new TcpClient(ConfigurationManager.AppSettings["ConnectionCheckHost"] ?? "www.google.com", int.Parse(ConfigurationManager.AppSettings["ConnectionCheckPort"] ?? "80"))) {
 						tcpClient.Close();
 						return true;
 					}
