@@ -18,6 +18,7 @@ namespace Dratavo.CloudServices.Client
 		protected static readonly LogCategory Logger = new LogCategory(typeof(TSelf).Name);
 		protected TClient Client;
 		private bool _enableCallLogging = true;
+		private readonly object _clientLock = new object();
 		
 		protected string CurrentToken;
 
@@ -70,9 +71,12 @@ namespace Dratavo.CloudServices.Client
 					try {
 						// Runs on every pass so that a client closed by Reconnect,
 						// HandleServiceFault or a faulted channel is replaced before the delegate
-						// is invoked.
-						EnsureClient();
-						return new ServiceResult<TResponse>(call.Invoke(Client));
+						// is invoked. The lock keeps another call from closing or replacing the
+						// client until the delegate returns.
+						lock (_clientLock) {
+							EnsureClient();
+							return new ServiceResult<TResponse>(call.Invoke(Client));
+						}
 					}
 					catch (System.ServiceModel.Security.SecurityNegotiationException ex1) {
 						Logger.Warn("A security negotiation error has been detected.");
@@ -267,14 +271,17 @@ namespace Dratavo.CloudServices.Client
 		/// </summary>
 		protected void Reconnect()
 		{
-			CloseConnection();
-			Client = CreateClient();
+			lock (_clientLock) {
+				CloseConnection();
+				Client = CreateClient();
+			}
 		}
 
 		private void CloseConnection()
 		{
 			// The field is read once so that the finally block clears the field only if no other
 			// client has been assigned to it meanwhile.
+			Monitor.Enter(_clientLock);
 			TClient localClient = Client;
 			try {
 				if (localClient == null)
@@ -297,6 +304,7 @@ namespace Dratavo.CloudServices.Client
 			finally {
 				if (localClient == Client)
 					Client = default (TClient);
+				Monitor.Exit(_clientLock);
 			}
 		}
 

@@ -64,6 +64,20 @@ namespace Dratavo.CloudServices.Client.Tests
 		}
 
 		[Fact]
+		public void CloseWaitsForACallInProgress()
+		{
+			using (ManualResetEvent started = new ManualResetEvent(false))
+			using (ManualResetEvent closed = new ManualResetEvent(false)) {
+				BlockingCollection<CommunicationState> states = new BlockingCollection<CommunicationState>();
+				_client.CallAsync("Wait", c => { started.Set(); closed.WaitOne(500); return c.State; }, states.Add);
+				started.WaitOne();
+				_client.Close();
+				closed.Set();
+				Assert.NotEqual(CommunicationState.Closed, states.Take());
+			}
+		}
+
+		[Fact]
 		public void CallAfterCloseCreatesANewClient()
 		{
 			CloudServiceClient first = _client.Call("Get", c => c);
