@@ -61,13 +61,13 @@ namespace Dratavo.CloudServices.Client
 		public ServiceResult<TResponse> TryCall<TResponse>(CallDelegate<TResponse> call, string failureLogMessage = null, int attemptLimit = 2)
 		{
 			try {
-				// length counts attempts; the post-increment in the loop test makes it 1 on the
+				// attempt numbers the attempts; the post-increment in the loop test makes it 1 on the
 				// first pass, so the catch blocks compare it against attemptLimit directly. With
 				// attemptLimit of 2 the call runs at most twice. An attemptLimit below 1 skips the
 				// loop and returns the Exception status with no exception attached.
-				int length = 0;
+				int attempt = 0;
 				failureLogMessage = failureLogMessage ?? "Service Call Error";
-				while (length++ < attemptLimit) {
+				while (attempt++ < attemptLimit) {
 					try {
 						// Runs on every pass so that a client closed by Reconnect,
 						// HandleServiceFault or a faulted channel is replaced before the delegate
@@ -78,51 +78,50 @@ namespace Dratavo.CloudServices.Client
 							return new ServiceResult<TResponse>(call.Invoke(Client));
 						}
 					}
-					catch (System.ServiceModel.Security.SecurityNegotiationException ex1) {
+					catch (System.ServiceModel.Security.SecurityNegotiationException ex) {
 						Logger.Warn("A security negotiation error has been detected.");
-						if (length >= attemptLimit) {
-							Logger.Error(ex1, "A SecurityNegotiationException has occurred after " + length + " attempts.");
-							return new ServiceResult<TResponse>(ServiceResultStatus.Security, ex1);
+						if (attempt >= attemptLimit) {
+							Logger.Error(ex, "A SecurityNegotiationException has occurred after " + attempt + " attempts.");
+							return new ServiceResult<TResponse>(ServiceResultStatus.Security, ex);
 						}
 						else {
-							Logger.Warn(ex1, "A SecurityNegotiationException has occurred. Attempting to reconnect...");
+							Logger.Warn(ex, "A SecurityNegotiationException has occurred. Attempting to reconnect...");
 							Reconnect();
 						}
 					}
-					catch (FaultException ex2) {
-						Logger.Error(ex2, failureLogMessage);
+					catch (FaultException ex) {
+						Logger.Error(ex, failureLogMessage);
 						// HandleServiceFault always closes the client. It returns true only after
 						// a renewed token and a reconnect, and only then is the call retried,
 						// provided attempts remain.
-						bool flag = HandleServiceFault<TResponse>(ex2);
-						if (flag && length < attemptLimit)
+						if (HandleServiceFault<TResponse>(ex) && attempt < attemptLimit)
 							continue;
-						return new ServiceResult<TResponse>(ServiceResultStatus.Fault, ex2);
+						return new ServiceResult<TResponse>(ServiceResultStatus.Fault, ex);
 					}
-					catch (EndpointNotFoundException ex3) {
+					catch (EndpointNotFoundException ex) {
 						if (!IsConnectionAvailable)
 							Logger.Warn("An active Internet connection is not currently available.");
 						else
-							Logger.Error(ex3, failureLogMessage);
-						if (length >= attemptLimit)
-							return new ServiceResult<TResponse>(ServiceResultStatus.Communication, ex3);
+							Logger.Error(ex, failureLogMessage);
+						if (attempt >= attemptLimit)
+							return new ServiceResult<TResponse>(ServiceResultStatus.Communication, ex);
 						else
 							Reconnect();
 					}
-					catch (CommunicationException ex4) {
+					catch (CommunicationException ex) {
 						// With no connection detected this returns at once instead of using up the
 						// remaining attempts.
 						if (!IsConnectionAvailable) {
 							Logger.Warn("An active Internet connection is not currently available.");
-							return new ServiceResult<TResponse>(ServiceResultStatus.Communication, ex4);
+							return new ServiceResult<TResponse>(ServiceResultStatus.Communication, ex);
 						}
 						else
-							Logger.Error(ex4, failureLogMessage);
-						string lower = ex4.Message.ToLowerInvariant();
+							Logger.Error(ex, failureLogMessage);
+						string lower = ex.Message.ToLowerInvariant();
 						if (lower.Contains("certificate") || lower.Contains("protocol"))
 							Logger.Warn("A certitficate or protocol error has been detected.");
-						if (length >= attemptLimit)
-							return new ServiceResult<TResponse>(ServiceResultStatus.Communication, ex4);
+						if (attempt >= attemptLimit)
+							return new ServiceResult<TResponse>(ServiceResultStatus.Communication, ex);
 						else
 							Reconnect();
 					}
@@ -154,8 +153,8 @@ namespace Dratavo.CloudServices.Client
 				try {
 					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Info(description, logEntryArgs);
 				}
-				catch (System.Exception ex1) {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex1, "Failed to write log entry!");
+				catch (System.Exception ex) {
+					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex, "Failed to write log entry!");
 				}
 			}
 			// Exceptions are logged and swallowed inside the task, so the caller is never told of
@@ -167,15 +166,15 @@ namespace Dratavo.CloudServices.Client
 				try {
 					response = this.Call<TResponse>(description, call, attemptLimit);
 				}
-				catch (System.Exception ex2) {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex2, description, logEntryArgs);
+				catch (System.Exception ex) {
+					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex, description, logEntryArgs);
 					return;
 				}
 				try {
 					responseHandler(response);
 				}
-				catch (System.Exception ex3) {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex3, description, logEntryArgs);
+				catch (System.Exception ex) {
+					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex, description, logEntryArgs);
 				}
 			}, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
 		}
