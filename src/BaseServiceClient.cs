@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using Dratavo.CloudServices.Models;
@@ -78,7 +79,7 @@ namespace Dratavo.CloudServices.Client
 							return new ServiceResult<TResponse>(call.Invoke(Client));
 						}
 					}
-					catch (System.ServiceModel.Security.SecurityNegotiationException ex) {
+					catch (SecurityNegotiationException ex) {
 						Logger.Warn("A security negotiation error has been detected.");
 						if (attempt >= attemptLimit) {
 							Logger.Error(ex, "A SecurityNegotiationException has occurred after " + attempt + " attempts.");
@@ -149,12 +150,12 @@ namespace Dratavo.CloudServices.Client
 		/// <param name="attemptLimit">The maximum number of time to call against the service; defalts to 2.</param>
 		public void CallAsync<TResponse>(string description, CallDelegate<TResponse> call, Action<TResponse> responseHandler, object logEntryArgs = null, int attemptLimit = 2)
 		{
-			if (this.EnableCallLogging) {
+			if (EnableCallLogging) {
 				try {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Info(description, logEntryArgs);
+					Logger.Info(description, logEntryArgs);
 				}
-				catch (System.Exception ex) {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex, "Failed to write log entry!");
+				catch (Exception ex) {
+					Logger.Error(ex, "Failed to write log entry!");
 				}
 			}
 			// Exceptions are logged and swallowed inside the task, so the caller is never told of
@@ -164,17 +165,17 @@ namespace Dratavo.CloudServices.Client
 			{
 				TResponse response;
 				try {
-					response = this.Call<TResponse>(description, call, attemptLimit);
+					response = Call(description, call, attemptLimit);
 				}
-				catch (System.Exception ex) {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex, description, logEntryArgs);
+				catch (Exception ex) {
+					Logger.Error(ex, description, logEntryArgs);
 					return;
 				}
 				try {
 					responseHandler(response);
 				}
-				catch (System.Exception ex) {
-					BaseServiceClient<TSelf, TInterface, TClient>.Logger.Error(ex, description, logEntryArgs);
+				catch (Exception ex) {
+					Logger.Error(ex, description, logEntryArgs);
 				}
 			}, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
 		}
@@ -189,16 +190,16 @@ namespace Dratavo.CloudServices.Client
 		/// <returns>The TReponse service reponse.</returns>
 		public TResponse Call<TResponse>(string description, CallDelegate<TResponse> call, int attemptLimit = 2)
 		{
-			if (this.EnableCallLogging)
-				BaseServiceClient<TSelf, TInterface, TClient>.Logger.Info("Making service call: " + description);
-			ServiceResult<TResponse> serviceResult = this.TryCall<TResponse>(call, null, attemptLimit);
+			if (EnableCallLogging)
+				Logger.Info("Making service call: " + description);
+			ServiceResult<TResponse> serviceResult = TryCall(call, null, attemptLimit);
 			if (serviceResult.Status == ServiceResultStatus.Successful)
 				return serviceResult.Value;
 			else {
 				Logger.Error(serviceResult.Exception, description);
 				// TryCall reports failures as a status, so this turns any non-successful status
 				// into a thrown exception. The inner exception may be null.
-				throw new System.Exception(description, serviceResult.Exception);
+				throw new Exception(description, serviceResult.Exception);
 			}
 		}
 
