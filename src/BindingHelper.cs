@@ -38,7 +38,7 @@ namespace Dratavo.CloudServices.Client
 				{
 					AuthenticationScheme = AuthenticationSchemes.Anonymous,
 					MaxBufferPoolSize = 524288L,
-					MaxReceivedMessageSize = 2147483647L,
+					MaxReceivedMessageSize = int.MaxValue,
 					MaxBufferSize = int.MaxValue,
 					AllowCookies = true,
 					HostNameComparisonMode = HostNameComparisonMode.StrongWildcard,
@@ -58,14 +58,13 @@ namespace Dratavo.CloudServices.Client
 		private static XmlDictionaryReaderQuotas GetDefaultReaderQuotas()
 		{
 			//default
-			XmlDictionaryReaderQuotas quotas = new XmlDictionaryReaderQuotas() {
+			return new XmlDictionaryReaderQuotas() {
 				MaxArrayLength = 16384,
 				MaxBytesPerRead = 4096,
 				MaxNameTableCharCount = 16384,
 				MaxDepth = 64,
 				MaxStringContentLength = 640000
 			};
-			return quotas;
 		}
 
 		/// <summary>
@@ -73,9 +72,6 @@ namespace Dratavo.CloudServices.Client
 		/// </summary>
 		public static WSHttpBinding GetSecureWsHttpBinding()
 		{
-			//default
-			XmlDictionaryReaderQuotas quotas = GetDefaultReaderQuotas();
-
 			// The SecurityMode.None passed here is overridden by Security.Mode = Transport set
 			// below, so the binding uses HTTPS with no client credential.
 			WSHttpBinding binding = new WSHttpBinding(SecurityMode.None, false) {
@@ -92,7 +88,7 @@ namespace Dratavo.CloudServices.Client
 				MaxReceivedMessageSize = 2097152,
 				MessageEncoding = WSMessageEncoding.Text,
 				TextEncoding = System.Text.Encoding.UTF8,
-				ReaderQuotas = quotas,
+				ReaderQuotas = GetDefaultReaderQuotas(),
 				Security =
 				{
 					Mode = SecurityMode.Transport,
