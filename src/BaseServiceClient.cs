@@ -58,7 +58,7 @@ namespace Dratavo.CloudServices.Client
 		/// <param name="call">The call delegate to use for the request.</param>
 		/// <param name="failureLogMessage">A log message to use when recording an error.</param>
 		/// <param name="attemptLimit">The maximum number of times to attempt the call, must be 1 or greater.</param>
-		/// <returns>On a successful call returns the response core wrapped in a ResultOk; otherwise a ResultError.</returns>
+		/// <returns>On a successful call returns the response wrapped in a Successful ServiceResult; otherwise a ServiceResult with the failure's status.</returns>
 		public ServiceResult<TResponse> TryCall<TResponse>(CallDelegate<TResponse> call, string failureLogMessage = null, int attemptLimit = 2)
 		{
 			try {
